@@ -14,6 +14,7 @@ namespace DorbeZo
         {
             _log = new ModLog(manifest);
             Settings.Init();
+            new Harmony(HarmonyId).PatchAll(typeof(CollectAllWaterMod).Assembly);
             Log($"{Settings.Describe()}；掛上 {CountPatches()} 個攔截");
         }
 
