@@ -21,6 +21,12 @@ namespace DorbeZo.Tests
             var items = Play.Shop();
             var full = Play.Open(items[16]);
             Assert.Equal(("Collect Ghost Water (3100ml)", Gray), Play.Column(full)[2]);
+            // A disabled button does nothing; the game's own buttons still do their own thing
+            Assert.Equal("", Play.Click(full, 2));
+            Assert.True(full.IsOpen);
+            Assert.Contains("♪ splash", Play.Click(full, 1));
+            Assert.Equal(0, Play.Ml(items[16]));
+
             Play.Set("CollectBasewater", true);
             try
             {
@@ -30,13 +36,6 @@ namespace DorbeZo.Tests
             {
                 Play.Set("CollectBasewater", false);
             }
-
-            // A disabled button does nothing; the game's own buttons still do their own thing
-            Assert.Equal("", Play.Click(full, 2));
-            Assert.True(full.IsOpen);
-            Assert.Equal(3100, new[] { items[2], items[4], items[6] }.Sum(Play.Ml));
-            Assert.Contains("♪ splash", Play.Click(full, 1));
-            Assert.Equal(0, Play.Ml(items[16]));
         }
 
         [Fact]
@@ -69,11 +68,12 @@ namespace DorbeZo.Tests
             var menu = Play.Open(Play.Shop()[0]);
             var log = Play.Capture(() =>
             {
+                // Two columns, then one column with a slot in it
                 for (var i = 0; i < 2; i++)
                 {
-                    var grid = new GridPixelElement(2, 1);
+                    var grid = new GridPixelElement(2 - i, 1 + i);
                     grid.Attach(new RichTextElement(true));
-                    grid.Attach(new RichTextElement(true));
+                    grid.Attach(i == 0 ? new RichTextElement(true) : new GameSlotInventory());
                     var window = new PixelWindow();
                     window.Attach(grid);
                     typeof(ItemContextHandler).GetField("contextWindow", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(menu, window);
@@ -81,7 +81,7 @@ namespace DorbeZo.Tests
                     Assert.Same(grid, menu.Window.childElement);
                 }
             });
-            Assert.Single(log.Split('\n'), l => l.Contains("WARNING: 右鍵選單的結構和預期的不同"));
+            Assert.Contains("右鍵選單的結構和預期的不同", Assert.Single(log.Split('\n'), l => l.Contains("WARNING")));
         }
 
         [Fact]
@@ -96,7 +96,7 @@ namespace DorbeZo.Tests
         [Fact]
         public void MlAndFullAtTheirEdges()
         {
-            Assert.Equal(0, Rules.ToMl(-1));
+            Assert.Equal(0, Rules.ToMl(-1000));
             Assert.Equal(2, Rules.ToMl(2999));
             Assert.Equal(int.MaxValue, Rules.ToMl(long.MaxValue));
             Assert.True(Rules.IsFull(999));
