@@ -1,6 +1,7 @@
 // Stand-in for the game, which can't be had here: the short host program that does the game's part. It loads the mod
 // from its folder, builds a shop from a text file and takes typed commands; see README.md.
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -28,7 +29,7 @@ internal static class Program
             if (words.Length == 0) continue;
             try
             {
-                Run(words, items.Select(x => x.Item).ToList(), menu, items);
+                Run(words, items, menu);
             }
             catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidOperationException)
             {
@@ -39,14 +40,13 @@ internal static class Program
         return 0;
     }
 
-    private static void Run(string[] words, System.Collections.Generic.List<GameItem> all, ItemContextHandler menu,
-        System.Collections.Generic.List<(GameItem Item, int Depth)> items)
+    private static void Run(string[] words, List<(GameItem Item, int Depth)> items, ItemContextHandler menu)
     {
         switch (words[0])
         {
             case "items":
                 var fountain = EmporiumEntry.Instance.vendingFountainElement;
-                var inFountain = fountain == null ? all.Take(0) : GraphUtils.FindAllChildrenType<GameItem>(fountain, null, null);
+                var inFountain = fountain == null ? new List<GameItem>() : GraphUtils.FindAllChildrenType<GameItem>(fountain, null, null);
                 for (var i = 0; i < items.Count; i++)
                 {
                     var item = items[i].Item;
@@ -58,10 +58,10 @@ internal static class Program
 
                 return;
             case "menu":
-                menu.Open(all[Index(words, all.Count)]);
+                menu.Open(items[Index(words, items.Count)].Item);
                 break;
             case "hover" when words.Length == 1:
-                var window = menu.Window.handler.transform.localPosition;
+                var window = OpenWindow(menu).handler.transform.localPosition;
                 Input.mousePosition = new Vector3(window.x - 20f, window.y + 20f, 0f);
                 menu.Hover(null);
                 break;
@@ -101,14 +101,16 @@ internal static class Program
     // The mouse onto button N of the open menu
     private static RichTextElement PointAt(ItemContextHandler menu, string[] words)
     {
-        if (!menu.IsOpen) throw new InvalidOperationException("no menu is open");
-        var grid = (GridPixelElement)menu.Window.childElement;
+        var grid = (GridPixelElement)OpenWindow(menu).childElement;
         var button = (RichTextElement)grid.GetElement(0, Index(words, grid.gridHeight));
         var at = button.handler.transform.localPosition;
         var window = menu.Window.handler.transform.localPosition;
         Input.mousePosition = new Vector3(window.x + at.x + button.widthPixels / 2f, window.y + at.y - GridPixelElement.RowHeight / 2f, 0f);
         return button;
     }
+
+    private static PixelWindow OpenWindow(ItemContextHandler menu) =>
+        menu.IsOpen ? menu.Window : throw new InvalidOperationException("no menu is open");
 
     private static int Index(string[] words, int count)
     {
