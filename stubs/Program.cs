@@ -90,21 +90,20 @@ internal static class Program
 
         if (menu.Window == null) return;
         Console.WriteLine(menu.IsOpen ? "menu:" : "menu closed, its column:");
-        var grid = (GridPixelElement)menu.Window.childElement;
-        for (var i = 0; i < grid.gridHeight; i++)
+        var column = menu.Column;
+        for (var i = 0; i < column.Count; i++)
         {
-            var button = (RichTextElement)grid.GetElement(0, i);
-            Console.WriteLine($"  {i}: {button.text} [{button.palette}]");
+            Console.WriteLine($"  {i}: {column[i].text} [{column[i].palette}]");
         }
     }
 
     // The mouse onto button N of the open menu
     private static RichTextElement PointAt(ItemContextHandler menu, string[] words)
     {
-        var grid = (GridPixelElement)OpenWindow(menu).childElement;
-        var button = (RichTextElement)grid.GetElement(0, Index(words, grid.gridHeight));
+        var window = OpenWindow(menu).handler.transform.localPosition;
+        var column = menu.Column;
+        var button = column[Index(words, column.Count)];
         var at = button.handler.transform.localPosition;
-        var window = menu.Window.handler.transform.localPosition;
         Input.mousePosition = new Vector3(window.x + at.x + button.widthPixels / 2f, window.y + at.y - GridPixelElement.RowHeight / 2f, 0f);
         return button;
     }

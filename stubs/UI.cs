@@ -152,6 +152,16 @@ public sealed class ItemContextHandler
 
     internal PixelWindow Window => contextWindow;
 
+    // The window's column of buttons, top to bottom
+    internal List<RichTextElement> Column
+    {
+        get
+        {
+            var grid = (GridPixelElement)contextWindow.childElement;
+            return Enumerable.Range(0, grid.gridHeight).Select(i => (RichTextElement)grid.GetElement(0, i)).ToList();
+        }
+    }
+
     // A right-click: a new window of the game's own buttons in one column at the mouse
     internal void Open(GameItem item)
     {

@@ -52,14 +52,10 @@ namespace DorbeZo.Tests
             return menu;
         }
 
-        internal static List<(string Text, RenderHandler.ColorPalette Palette)> Column(ItemContextHandler menu)
-        {
-            var grid = (GridPixelElement)menu.Window.childElement;
-            return Enumerable.Range(0, grid.gridHeight).Select(i => Button(menu, i)).Select(b => (b.text, b.palette)).ToList();
-        }
+        internal static List<(string Text, RenderHandler.ColorPalette Palette)> Column(ItemContextHandler menu) =>
+            menu.Column.Select(b => (b.text, b.palette)).ToList();
 
-        internal static RichTextElement Button(ItemContextHandler menu, int index) =>
-            (RichTextElement)((GridPixelElement)menu.Window.childElement).GetElement(0, index);
+        internal static RichTextElement Button(ItemContextHandler menu, int index) => menu.Column[index];
 
         // A click a moment after the menu opened, with the mouse moved onto the button
         internal static string Click(ItemContextHandler menu, int index)
