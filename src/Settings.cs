@@ -15,12 +15,10 @@ namespace DorbeZo
             var cfg = ModConfig.For(CollectAllWaterMod.ModId);
             foreach (var g in Rules.Grades)
             {
-                // The loop variable is copied so each lambda keeps its own grade.
-                var grade = g;
                 _entries[g] = cfg.Define(
                     g.ConfigKey, g.DefaultOn, Section,
-                    () => ModHelper.GetLocalized(CollectAllWaterMod.ModId, "cfg_collect", WaterSources.WaterName(grade)),
-                    () => ModHelper.GetLocalized(CollectAllWaterMod.ModId, "cfg_collect_tip", WaterSources.WaterName(grade)));
+                    () => ModHelper.GetLocalized(CollectAllWaterMod.ModId, "cfg_collect", WaterSources.WaterName(g)),
+                    () => ModHelper.GetLocalized(CollectAllWaterMod.ModId, "cfg_collect_tip", WaterSources.WaterName(g)));
             }
         }
 
