@@ -99,7 +99,7 @@ namespace DorbeZo
             {
                 // When no collector is found, up to 40 distinct item ids are logged to show what
                 // the shop holds.
-                if (found == 0) debug.Add("物品種類：" + string.Join(",", Enumerable.Take(Enumerable.Distinct(Enumerable.Select(items, x => x.identifier)), 40)));
+                if (found == 0) debug.Add("物品種類：" + string.Join(",", items.Select(x => x.identifier).Distinct().Take(40)));
                 CollectAllWaterMod.DebugLog("掃描：" + string.Join("；", debug) + "；集水器 " + found + " 台");
             }
             return farms;
@@ -152,7 +152,7 @@ namespace DorbeZo
         /// 這水質的集水器總共有多少水（毫升）
         /// </summary>
         internal static int TotalMl(Dictionary<string, List<Farm>> farms, Rules.Grade grade)
-            => Rules.ToMl(farms.TryGetValue(grade.Id, out List<Farm> list) ? Enumerable.Sum(list, f => f.Parts) : 0);
+            => Rules.ToMl(farms.TryGetValue(grade.Id, out List<Farm> list) ? list.Sum(f => f.Parts) : 0);
 
         /// <summary>
         /// 把這水質的集水器倒進目的地容器，最滿的先倒，目的地滿了就停。
@@ -163,9 +163,9 @@ namespace DorbeZo
             if (!IsTarget(target)) return 0;
             // Sorted so the fullest collectors pour first; the target fills from as few collectors
             // as possible.
-            List<Farm> farms = Rules.FullestFirst(!Scan(target).TryGetValue(grade.Id, out List<Farm> list)
-                ? Enumerable.Empty<(Farm, long)>()
-                : Enumerable.Select(list, f => (f, f.Parts)));
+            List<Farm> farms = Rules.FullestFirst(Scan(target).TryGetValue(grade.Id, out List<Farm> list)
+                ? list.Select(f => (f, f.Parts))
+                : Enumerable.Empty<(Farm, long)>());
 
             long before = PartsOf(target);
             int poured = 0;
