@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using HarmonyLib;
 
 namespace DorbeZo
@@ -31,7 +32,7 @@ namespace DorbeZo
             try
             {
                 var patches = new Harmony(HarmonyId).GetPatchedMethods();
-                var names = new System.Collections.Generic.List<string>();
+                var names = new List<string>();
                 foreach (var m in patches)
                 {
                     names.Add(m.DeclaringType.Name + "." + m.Name);

@@ -136,7 +136,7 @@ namespace DorbeZo
                 {
                     var farms = WaterSources.Scan(item);
                     var full = WaterSources.IsFull(item);
-                    var template = ModHelper.GetLocalized("dalvito.collect-all-water", "button");
+                    var template = ModHelper.GetLocalized(CollectAllWaterMod.ModId, "button");
                     foreach (var g in grades)
                     {
                         var e = ExtraFor(s, g);
