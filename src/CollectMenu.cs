@@ -11,7 +11,7 @@ namespace DorbeZo
         internal const int PatchCount = 5;
         private const string NodeTag = "ContextMenuNode";
 
-        private static State _s;
+        private static State _state;
         private static readonly HashSet<string> _errorsLogged = new HashSet<string>();
 
         // Dedupe the error log so a per-frame failure can't spam
@@ -27,9 +27,9 @@ namespace DorbeZo
         private static State StateFor(PixelWindow window)
         {
             if (window == null) return null;
-            if (_s != null && _s.Window == window) return _s;
+            if (_state != null && _state.Window == window) return _state;
 
-            _s = null;
+            _state = null;
             var original = window.childElement as GridPixelElement;
             RichTextElement[] buttons = null;
             // The layout is accepted only as a single column of rich-text buttons. Any other
@@ -57,20 +57,20 @@ namespace DorbeZo
 
             // The scales are captured from the untouched grid so that every later grid swap can
             // put them back.
-            _s = new State
+            _state = new State
             {
                 Window = window, Original = original, Buttons = buttons,
                 GridScale = original.handler.transform.localScale,
                 ButtonScale = buttons[0].handler.transform.localScale,
             };
             CollectAllWaterMod.DebugLog(
-                $"右鍵選單原本有 {buttons.Length} 顆按鈕；縮放：格子 {_s.GridScale}、按鈕 {_s.ButtonScale}（世界 {buttons[0].handler.transform.lossyScale}）");
-            return _s;
+                $"右鍵選單原本有 {buttons.Length} 顆按鈕；縮放：格子 {_state.GridScale}、按鈕 {_state.ButtonScale}（世界 {buttons[0].handler.transform.lossyScale}）");
+            return _state;
         }
 
         private static State Existing(PixelWindow window)
         {
-            return _s != null && window != null && _s.Window == window ? _s : null;
+            return _state != null && window != null && _state.Window == window ? _state : null;
         }
 
         // The grade's extra button, keeping its game object between windows
@@ -205,7 +205,7 @@ namespace DorbeZo
         {
             // This check duplicates the one in the patch, so a direct call without extras also
             // returns early.
-            if (_s == null || _s.Shown.Count == 0) return;
+            if (_state == null || _state.Shown.Count == 0) return;
             try
             {
                 var s = Existing(window);
@@ -220,7 +220,7 @@ namespace DorbeZo
         // Likewise runs after ResetButtonColor
         private static void ResetColorPostfix(PixelWindow window, Palette colors)
         {
-            if (_s == null || _s.Shown.Count == 0) return;
+            if (_state == null || _state.Shown.Count == 0) return;
             try
             {
                 var s = Existing(window);
@@ -285,7 +285,7 @@ namespace DorbeZo
         {
             // An empty layout means the original grid is already attached, so there is nothing to
             // undo.
-            if (_s == null || _s.Layout == "") return;
+            if (_state == null || _state.Layout == "") return;
             try
             {
                 var s = Existing(window);
@@ -464,7 +464,7 @@ namespace DorbeZo
                 RenderHandler.ColorPalette ___textSelectDisabledColor)
             {
                 // This check skips building the palette when there are no extras.
-                if (_s == null || _s.Shown.Count == 0) return;
+                if (_state == null || _state.Shown.Count == 0) return;
                 SelectPostfix(___contextWindow, selectedButton,
                     Colors(___textColor, ___textDisabledColor, ___textSelectColor, ___textSelectDisabledColor));
             }
@@ -480,7 +480,7 @@ namespace DorbeZo
                 RenderHandler.ColorPalette ___textSelectColor,
                 RenderHandler.ColorPalette ___textSelectDisabledColor)
             {
-                if (_s == null || _s.Shown.Count == 0) return;
+                if (_state == null || _state.Shown.Count == 0) return;
                 ResetColorPostfix(___contextWindow,
                     Colors(___textColor, ___textDisabledColor, ___textSelectColor, ___textSelectDisabledColor));
             }
